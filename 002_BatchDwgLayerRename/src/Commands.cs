@@ -1874,9 +1874,9 @@ namespace BatchDwgLayerRename
                 "# 3〜5列目は省略可（空欄 = そのプロパティは変更しない）",
                 "# 1列目空欄＋2列目レイヤー名の行は、変換なしでプロパティのみ適用する「プロパティ専用行」",
                 "# 注意: 変換先がさらに別ルールで変換される場合、プロパティは最終的な変換先の行の指定が使われます",
-                "*柱*, D-STR-COLUMN, red, Continuous, 0.25",
-                "*壁*, D-WALL, 3, HIDDEN, 0.13",
-                "*基礎*, D-FOUND"
+                "*柱*,D-STR-COLUMN,red,Continuous,0.25",
+                "*壁*,D-WALL,3,HIDDEN,0.13",
+                "*基礎*,D-FOUND"
             }, new UTF8Encoding(true));
         }
 
