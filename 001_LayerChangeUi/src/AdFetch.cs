@@ -162,6 +162,6 @@ public static class AdFetch
     /// <summary>ECDSA P-256 public keys the tool trusts; any one of them may sign the payload.</summary>
     private static readonly string[] PublicKeysPem =
     {
-        "-----BEGIN PUBLIC KEY-----\n<PUBLIC_KEY_PLACEHOLDER>\n-----END PUBLIC KEY-----",
+        "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAECR1pCFBqErzrX+dsS1XA2FZsL00Ls4GzNSw1bpjsZbIv/Soyt/MRsd9KqfPFTLepvkTkaggrLkWWlgCq2fBsQw==\n-----END PUBLIC KEY-----",
     };
 }
