@@ -35,7 +35,7 @@ public sealed class BlazorWebViewInitializedEventArgs : EventArgs
 
 public sealed class BlazorWebView : ContentControl
 {
-    private const string AppOrigin = "https://0.0.0.0/";
+    private const string AppOrigin = "https://0.0.0.1/";
 
     // window.external as blazor.webview.js expects it, over WebView2's web messages
     private const string BridgeScript =
