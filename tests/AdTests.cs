@@ -61,6 +61,10 @@ public class AdTests
         Assert.Equal(("9.9.9", "https://dl.example/"), UpdateNotice.TryGet());
         SettingsStore.SetUpdateDismissedVersion("9.9.9");
         Assert.Null(UpdateNotice.TryGet());
+        UpdateNotice.Save(ad with { Latest = new() { [AdFetch.ProductId] = new LatestEntry("9.9.10", "https://dl.example/") } });
+        Assert.Equal(("9.9.10", "https://dl.example/"), UpdateNotice.TryGet());
+        UpdateNotice.Save(ad with { Latest = new() { [AdFetch.ProductId] = new LatestEntry(AppInfo.Version, "https://dl.example/") } });
+        Assert.Null(UpdateNotice.TryGet());
         Assert.False(Ads.HiddenToday());
         Ads.HideToday();
         Assert.True(Ads.HiddenToday());

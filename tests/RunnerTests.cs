@@ -75,17 +75,21 @@ public class RunnerTests
     }
 
     [Fact]
-    public async Task RunGroups_BadColourFailsWithRuleErrorReport()
+    public async Task RunGroups_BadColourOrFailedFileFailsWithReport()
     {
         var (dir, dwg) = Drawing("bad");
-        var group = new CsvRunGroup { CsvPath = RulesXlsx(Path.Combine(dir, "r.xlsx"), [["*", "X"]], ["X", "purple", "", ""]), DwgPaths = [dwg] };
+        var badColour = new CsvRunGroup { CsvPath = RulesXlsx(Path.Combine(dir, "r.xlsx"), [["*", "X"]], ["X", "purple", "", ""]), DwgPaths = [dwg] };
+        var missingFile = new CsvRunGroup { CsvPath = RulesXlsx(Path.Combine(dir, "ok.xlsx"), [["*", "X"]]), DwgPaths = [dwg, Path.Combine(dir, "none.dwg")] };
 
-        var result = await new AccoreConsoleRunner().RunGroupsAsync(Accore, Dll, [group], _ => { }, CancellationToken.None);
+        var result = await new AccoreConsoleRunner().RunGroupsAsync(Accore, Dll, [badColour], _ => { }, CancellationToken.None);
+        var partial = await new AccoreConsoleRunner().RunGroupsAsync(Accore, Dll, [missingFile], _ => { }, CancellationToken.None);
 
         Assert.False(result.Success);
         Assert.Contains("layer_rule_error_", result.ReportHtmlPath);
         Assert.Contains(result.ReportHtmlPath!, result.Error);
-        Assert.False(Directory.Exists(Path.Combine(dir, "layer_changed")));
+        Assert.False(partial.Success);
+        Assert.Contains("1 / 2 ファイルが失敗しました", partial.Error);
+        Assert.Contains("layer_change_report_", partial.ReportHtmlPath);
     }
 
     [Fact]
