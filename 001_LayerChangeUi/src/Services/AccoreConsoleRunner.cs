@@ -71,7 +71,7 @@ public sealed class AccoreConsoleRunner
         for (var i = 0; i < groups.Count; i++)
         {
             var csv = WriteRulesCsv(groups[i].CsvPath, work, i, out var error);
-            if (csv == null) return Failed(work, error!, runs);
+            if (csv == null) return Result(work, runs, ct, error);
             var list = WriteList(work, i, groups[i].DwgPaths);
             var run = await RunScriptAsync(accorePath, dllPath, work, i, "WILD_RENAME_BATCH", [csv, list], onLine, ct);
             runs.Add((groups[i], run));
@@ -91,7 +91,7 @@ public sealed class AccoreConsoleRunner
         for (var i = 0; i < groups.Count; i++)
         {
             var csv = WriteRulesCsv(groups[i].CsvPath, work, i, out var error);
-            if (csv == null) return (Failed(work, error!, runs), sheets);
+            if (csv == null) return (Result(work, runs, ct, error), sheets);
             var list = WriteList(work, i, groups[i].DwgPaths);
             var map = Path.Combine(work, $"map_{i + 1}.txt");
             var run = await RunScriptAsync(accorePath, dllPath, work, i, "WILD_EXPORT_MAP", [csv, list, map], onLine, ct);
@@ -100,9 +100,10 @@ public sealed class AccoreConsoleRunner
             if (File.Exists(map)) sheets.AddRange(ReadMapFile(map, groups[i].CsvPath));
         }
 
+        var order = allDwgPaths.ToList();
         int Order(LayerMapSheet s)
         {
-            var i = allDwgPaths.ToList().FindIndex(p => string.Equals(Path.GetFullPath(p), Path.GetFullPath(s.DwgPath), StringComparison.OrdinalIgnoreCase));
+            var i = order.FindIndex(p => string.Equals(Path.GetFullPath(p), Path.GetFullPath(s.DwgPath), StringComparison.OrdinalIgnoreCase));
             return i < 0 ? int.MaxValue : i;
         }
         return (Result(work, runs, ct), sheets.OrderBy(Order).ToList());
@@ -131,7 +132,7 @@ public sealed class AccoreConsoleRunner
                     }
                     catch (Exception ex)
                     {
-                        return Failed(work, RulesError(s.CsvPath, ex), []);
+                        return Result(work, [], ct, RulesError(s.CsvPath, ex));
                     }
                 }
                 foreach (var l in rules.LayerRules.Where(l => l.HasAnyProperty))
@@ -310,18 +311,12 @@ public sealed class AccoreConsoleRunner
 
     private static string Quote(string path) => "\"" + path + "\"";
 
-    private static BatchRunResult Failed(string work, string error, List<(CsvRunGroup Group, ScriptRun Run)> runs) =>
-        new() { Success = false, WorkDir = work, Error = error, GroupReports = Reports(runs), ReportHtmlPath = Reports(runs).FirstOrDefault()?.ReportHtmlPath };
-
-    private static List<GroupReport> Reports(List<(CsvRunGroup Group, ScriptRun Run)> runs) =>
-        runs.Where(r => (r.Run.ReportPath ?? r.Run.RuleErrorReportPath) != null)
-            .Select(r => new GroupReport(r.Group.CsvPath, (r.Run.ReportPath ?? r.Run.RuleErrorReportPath)!)).ToList();
-
-    /// <summary>全実行が #RESULT を返し、失敗が無いときだけ成功。</summary>
-    private static BatchRunResult Result(string work, List<(CsvRunGroup Group, ScriptRun Run)> runs, CancellationToken ct)
+    /// <summary>全実行が #RESULT を返し、失敗が無いときだけ成功。error は実行前に起きた失敗。</summary>
+    private static BatchRunResult Result(string work, List<(CsvRunGroup Group, ScriptRun Run)> runs, CancellationToken ct, string? error = null)
     {
         var errors = new List<string>();
         if (ct.IsCancellationRequested) errors.Add(Cancelled);
+        if (error != null) errors.Add(error);
         foreach (var (group, run) in runs.Where(_ => !ct.IsCancellationRequested))
         {
             var label = group.CsvPath.Length > 0 ? $"［{Path.GetFileName(group.CsvPath)}］" : string.Empty;
@@ -336,7 +331,8 @@ public sealed class AccoreConsoleRunner
             else if (run.Summary.LayerFailures > 0)
                 errors.Add($"{label}レイヤー変更の失敗が {run.Summary.LayerFailures} 件あります。レポートを確認してください。");
         }
-        var reports = Reports(runs);
+        var reports = runs.Select(r => (r.Group.CsvPath, Path: r.Run.ReportPath ?? r.Run.RuleErrorReportPath))
+            .Where(r => r.Path != null).Select(r => new GroupReport(r.CsvPath, r.Path!)).ToList();
         return new BatchRunResult
         {
             Success = errors.Count == 0,
