@@ -46,8 +46,10 @@ public class RunnerTests
         Assert.Equal(["ONE", "ONE", "ONE"], EntityLayers(ReadDwg(Path.Combine(dir1, "layer_changed", "a.dwg")), "*Model_Space"));
         Assert.Equal(["TWO", "TWO", "TWO"], EntityLayers(ReadDwg(Path.Combine(dir2, "layer_changed", "a.dwg")), "*Model_Space"));
         Assert.Equal(groups.Select(g => g.CsvPath), result.GroupReports.Select(g => g.CsvPath));
-        Assert.All(result.GroupReports, g => Assert.True(File.Exists(g.ReportHtmlPath)));
-        Assert.Equal(["FILEDIA", "0", "QUIT"], File.ReadAllLines(Path.Combine(result.WorkDir, "run_2.scr"))[^3..]);
+        Assert.NotEqual(result.GroupReports[0].ReportHtmlPath, result.GroupReports[1].ReportHtmlPath);
+        Assert.Contains(Path.Combine(dir1, "layer_changed"), File.ReadAllText(result.GroupReports[0].ReportHtmlPath));
+        Assert.Contains(Path.Combine(dir2, "layer_changed"), File.ReadAllText(result.GroupReports[1].ReportHtmlPath));
+        Assert.Equal(["FILEDIA", "0", "QUIT"], File.ReadAllLines(Path.Combine(result.WorkDir, "2", "run_2.scr"))[^3..]);
     }
 
     [Fact]

@@ -105,10 +105,10 @@ public partial class Main : ComponentBase
     {
         // A saved accoreconsole path is used only if the file still exists; otherwise detection
         // runs.
-        _accorePath = ExistingOr(SettingsStore.GetAccorePath(), AccoreConsoleRunner.DetectAccoreConsolePath);
+        _accorePath = ExistingOr(SettingsStore.GetAccorePath(), AccoreConsoleRunner.DetectAccoreConsolePath) ?? "";
         // 隣接配置のDLLを最優先し、無ければ保存済み値→自動検出の順
         _dllPath = AccoreConsoleRunner.AdjacentPluginDllPath()
-            ?? ExistingOr(SettingsStore.GetDllPath(), AccoreConsoleRunner.DetectPluginDllPath);
+            ?? ExistingOr(SettingsStore.GetDllPath(), AccoreConsoleRunner.DetectPluginDllPath) ?? "";
         _loadedAccorePath = _accorePath;
         _loadedDllPath = _dllPath;
         // FILEDIA の保存値を復元

@@ -16,8 +16,6 @@ namespace Autodesk.AutoCAD.Runtime
 
     public enum ErrorStatus
     {
-        OK = 0,
-        InvalidInput,
         KeyNotFound,
         NullObjectId,
         WasErased,
@@ -28,7 +26,6 @@ namespace Autodesk.AutoCAD.Runtime
         FileAccessErr,
         FileSharingViolation,
         PermanentlyFailedReadError,
-        NotThatKindOfClass,
         UndefinedLineType,
     }
 
@@ -44,20 +41,12 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod
     {
-        ByLayer = 192,
-        ByBlock = 193,
         ByAci = 195,
     }
 
     public sealed class Color
     {
-        private Color(ColorMethod method, short index)
-        {
-            ColorMethod = method;
-            ColorIndex = index;
-        }
-
-        public ColorMethod ColorMethod { get; }
+        private Color(short index) => ColorIndex = index;
 
         public short ColorIndex { get; }
 
@@ -65,7 +54,7 @@ namespace Autodesk.AutoCAD.Colors
         {
             if (method == ColorMethod.ByAci && (index < 0 || index > 256))
                 throw new Runtime.Exception(Runtime.ErrorStatus.BadColorIndex);
-            return new Color(method, index);
+            return new Color(index);
         }
     }
 }
@@ -83,8 +72,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         OK,
         Cancel,
-        None,
-        Error,
     }
 
     public sealed class PromptStringOptions
@@ -128,10 +115,9 @@ namespace Autodesk.AutoCAD.EditorInput
             _out.Write(options.Message);
             var line = _nextLine();
             _out.WriteLine(line);
-            if (line == null) return new PromptResult(PromptStatus.Cancel, string.Empty);
-            // スペース不可の入力はスペースで終わる（AutoCAD と同じ）
-            var text = options.AllowSpaces ? line : line.Split(' ')[0];
-            return new PromptResult(PromptStatus.OK, text);
+            return line == null
+                ? new PromptResult(PromptStatus.Cancel, string.Empty)
+                : new PromptResult(PromptStatus.OK, line);
         }
     }
 }

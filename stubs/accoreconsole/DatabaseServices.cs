@@ -21,8 +21,6 @@ public enum OpenMode
 
 public enum FileOpenMode
 {
-    OpenForReadAndReadShare,
-    OpenForReadAndWriteNoShare,
     OpenForReadAndAllShare,
 }
 
@@ -35,8 +33,6 @@ public enum DwgVersion
 public enum LineWeight
 {
     ByLineWeightDefault = -3,
-    ByBlock = -2,
-    ByLayer = -1,
     LineWeight000 = 0,
     LineWeight005 = 5,
     LineWeight009 = 9,
@@ -97,8 +93,6 @@ public sealed class ObjectIdCollection : IEnumerable
 
     internal ObjectIdCollection(IEnumerable<ObjectId> ids) => _ids.AddRange(ids);
 
-    public int Count => _ids.Count;
-
     public int Add(ObjectId id)
     {
         _ids.Add(id);
@@ -110,7 +104,7 @@ public sealed class ObjectIdCollection : IEnumerable
     public IEnumerator GetEnumerator() => _ids.ToList().GetEnumerator();
 }
 
-public abstract class DBObject : IDisposable
+public abstract class DBObject
 {
     public Database Database { get; internal set; }
 
@@ -123,10 +117,6 @@ public abstract class DBObject : IDisposable
     }
 
     public void Erase(bool erasing) => IsErased = erasing;
-
-    public void Dispose()
-    {
-    }
 }
 
 public abstract class SymbolTableRecord : DBObject
@@ -211,14 +201,14 @@ public sealed class BlockTable : SymbolTable
 {
 }
 
-public readonly record struct DBDictionaryEntry(string Key, ObjectId Value);
+public readonly record struct DBDictionaryEntry(ObjectId Value);
 
 public sealed class DBDictionary : DBObject, IEnumerable
 {
     internal List<DBObject> Items { get; } = new();
 
     public IEnumerator GetEnumerator() => Items.Where(i => !i.IsErased)
-        .Select(i => new DBDictionaryEntry(((Layout)i).LayoutName, i.ObjectId)).ToList().GetEnumerator();
+        .Select(i => new DBDictionaryEntry(i.ObjectId)).ToList().GetEnumerator();
 }
 
 public sealed class Layout : DBObject
@@ -315,11 +305,7 @@ public sealed class TransactionManager
 
 public sealed partial class Database : IDisposable
 {
-    public Database(bool buildDefaultDrawing, bool noDocument)
-    {
-        Reset();
-        if (buildDefaultDrawing) Load(new DrawingFile());
-    }
+    public Database(bool buildDefaultDrawing, bool noDocument) => Reset();
 
     internal LayerTable LayerTable { get; private set; }
 

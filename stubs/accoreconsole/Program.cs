@@ -33,7 +33,7 @@ internal static class Program
 
         var sysvars = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["FILEDIA"] = "1", ["CMDDIA"] = "1", ["CMDECHO"] = "1", ["SECURELOAD"] = "1",
+            ["FILEDIA"] = "1",
         };
         var commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         var instances = new Dictionary<Type, object>();

@@ -1,8 +1,9 @@
 /*
  * Runs layer_change.dll in AutoCAD's accoreconsole.exe. For each run it writes, in a work folder
- * under the user's temp folder, the rule CSV (RulesXlsxIo.Load, then BuildIntermediateCsv), the
- * list file (one drawing a line) or the map file, and the script (FILEDIA 0, NETLOAD, the command
- * and its answers, FILEDIA back to FileDiaRestore, QUIT), then starts accoreconsole /s <script>.
+ * under the user's temp folder (one subfolder per rule group), the rule CSV (RulesXlsxIo.Load,
+ * then BuildIntermediateCsv), the list file (one drawing a line) or the map file, and the script
+ * (FILEDIA 0, NETLOAD, the command and its answers, FILEDIA back to FileDiaRestore, QUIT), then
+ * starts accoreconsole /s <script>.
  * Standard output is read as bytes, decoded as TextEncodingDetector says, and passed on line by
  * line; the plug-in's #RESULT, report and map lines are picked out of it. A cancelled token ends
  * the process.
@@ -70,10 +71,11 @@ public sealed class AccoreConsoleRunner
         var runs = new List<(CsvRunGroup Group, ScriptRun Run)>();
         for (var i = 0; i < groups.Count; i++)
         {
-            var csv = WriteRulesCsv(groups[i].CsvPath, work, i, out var error);
+            var dir = GroupDir(work, i);
+            var csv = WriteRulesCsv(groups[i].CsvPath, dir, i, out var error);
             if (csv == null) return Result(work, runs, ct, error);
-            var list = WriteList(work, i, groups[i].DwgPaths);
-            var run = await RunScriptAsync(accorePath, dllPath, work, i, "WILD_RENAME_BATCH", [csv, list], onLine, ct);
+            var list = WriteList(dir, i, groups[i].DwgPaths);
+            var run = await RunScriptAsync(accorePath, dllPath, dir, i, "WILD_RENAME_BATCH", [csv, list], onLine, ct);
             runs.Add((groups[i], run));
             if (run.StartError != null || ct.IsCancellationRequested) break;
         }
@@ -90,11 +92,12 @@ public sealed class AccoreConsoleRunner
         var sheets = new List<LayerMapSheet>();
         for (var i = 0; i < groups.Count; i++)
         {
-            var csv = WriteRulesCsv(groups[i].CsvPath, work, i, out var error);
+            var dir = GroupDir(work, i);
+            var csv = WriteRulesCsv(groups[i].CsvPath, dir, i, out var error);
             if (csv == null) return (Result(work, runs, ct, error), sheets);
-            var list = WriteList(work, i, groups[i].DwgPaths);
-            var map = Path.Combine(work, $"map_{i + 1}.txt");
-            var run = await RunScriptAsync(accorePath, dllPath, work, i, "WILD_EXPORT_MAP", [csv, list, map], onLine, ct);
+            var list = WriteList(dir, i, groups[i].DwgPaths);
+            var map = Path.Combine(dir, $"map_{i + 1}.txt");
+            var run = await RunScriptAsync(accorePath, dllPath, dir, i, "WILD_EXPORT_MAP", [csv, list, map], onLine, ct);
             runs.Add((groups[i], run));
             if (run.StartError != null || ct.IsCancellationRequested) break;
             if (File.Exists(map)) sheets.AddRange(ReadMapFile(map, groups[i].CsvPath));
@@ -168,6 +171,10 @@ public sealed class AccoreConsoleRunner
         Directory.CreateDirectory(dir);
         return dir;
     }
+
+    /// <summary>グループごとのフォルダ。レポートはリスト・ルールCSVの隣に秒単位の名前で書かれるため分ける。</summary>
+    private static string GroupDir(string work, int index) =>
+        Directory.CreateDirectory(Path.Combine(work, (index + 1).ToString())).FullName;
 
     private static string RulesError(string xlsx, Exception ex) =>
         $"ルールExcelを読み込めません: {Path.GetFileName(xlsx)} — {ex.Message}";
