@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.Colors
 
         public static Color FromColorIndex(ColorMethod method, short index)
         {
-            if (method == ColorMethod.ByAci && (index < 0 || index > 256))
+            if (index < 0 || index > 256)
                 throw new Runtime.Exception(Runtime.ErrorStatus.BadColorIndex);
             return new Color(index);
         }
