@@ -606,6 +606,7 @@ public partial class Main : ComponentBase
             _dwgFiles.Clear();
             _selectedRows.Clear();
             _anchorPath = null;
+            _xlsxPath = null;
             int missing = 0;
             // A null list in the file counts as empty.
             foreach (var c in d.CsvFiles ?? Array.Empty<string>())
@@ -1193,7 +1194,7 @@ public partial class Main : ComponentBase
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
             {
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
         catch (Exception ex)
         {
