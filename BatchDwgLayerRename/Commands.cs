@@ -498,7 +498,7 @@ namespace BatchDwgLayerRename
                         continue;
                     }
 
-                    if (!TryGetLayerNameValidationError(targetRaw, target, out string targetError))
+                    if (!TryValidateLayerName(targetRaw, target, out string targetError))
                     {
                         SafeWriteMessage(ed, $"\nCSV無効: {lineNumber}行目 (レイヤー名不正: {target} / 理由: {targetError})");
                         result.Errors.Add(new RuleValidationError
@@ -635,7 +635,7 @@ namespace BatchDwgLayerRename
             }
             if (linetypeText.Length > 0)
             {
-                if (TryGetLinetypeNameValidationError(linetypeText, out string ltError))
+                if (TryValidateLinetypeName(linetypeText, out string ltError))
                 {
                     props.LinetypeName = linetypeText;
                 }
@@ -686,7 +686,7 @@ namespace BatchDwgLayerRename
             return LineWeightByHundredthMm.TryGetValue((int)hundredths, out lw);
         }
 
-        private static bool TryGetLinetypeNameValidationError(string name, out string error)
+        private static bool TryValidateLinetypeName(string name, out string error)
         {
             error = string.Empty;
             if (name.Length > 255)
@@ -717,7 +717,7 @@ namespace BatchDwgLayerRename
             }
         }
 
-        private static bool TryGetLayerNameValidationError(string rawLayerName, string normalizedLayerName, out string error)
+        private static bool TryValidateLayerName(string rawLayerName, string normalizedLayerName, out string error)
         {
             error = string.Empty;
 
@@ -1079,22 +1079,22 @@ namespace BatchDwgLayerRename
                     }
                     if (props.LinetypeName != null)
                     {
-                        string lt2 = props.LinetypeName;
-                        if (TryResolveLinetypeId(db, tr, lt2, linetypeCache, out ObjectId ltId))
+                        string linetypeName = props.LinetypeName;
+                        if (TryResolveLinetypeId(db, tr, linetypeName, linetypeCache, out ObjectId ltId))
                         {
                             try
                             {
                                 rec.LinetypeObjectId = ltId;
-                                applied.Add($"線種={lt2}");
+                                applied.Add($"線種={linetypeName}");
                             }
                             catch (Exception ex)
                             {
-                                report.PropertyIssues.Add($"{target}: 線種 {lt2} を設定できませんでした ({ex.Message})");
+                                report.PropertyIssues.Add($"{target}: 線種 {linetypeName} を設定できませんでした ({ex.Message})");
                             }
                         }
                         else
                         {
-                            report.PropertyIssues.Add($"{target}: 線種 '{lt2}' がDWG/acadiso.lin/acad.lin のいずれにも見つからないため線種のみスキップ");
+                            report.PropertyIssues.Add($"{target}: 線種 '{linetypeName}' がDWG/acadiso.lin/acad.lin のいずれにも見つからないため線種のみスキップ");
                         }
                     }
                     if (props.LineWeight.HasValue)
@@ -1554,11 +1554,11 @@ namespace BatchDwgLayerRename
 
                 SafeWriteMessage(ed, $"\n--- レイヤー一覧抽出を開始（対象: {dwgFiles.Count}ファイル） ---");
 
-                foreach (var dwg0 in dwgFiles)
+                foreach (var dwgRaw in dwgFiles)
                 {
-                    if (!TryValidateInputPath(dwg0, ".dwg", out string dwg, out string dwgPathError))
+                    if (!TryValidateInputPath(dwgRaw, ".dwg", out string dwg, out string dwgPathError))
                     {
-                        SafeWriteMessage(ed, $"\n処理中: {Path.GetFileName(dwg0)} ... [スキップ: {dwgPathError}]");
+                        SafeWriteMessage(ed, $"\n処理中: {Path.GetFileName(dwgRaw)} ... [スキップ: {dwgPathError}]");
                         continue;
                     }
                     SafeWriteMessage(ed, "\n処理中: " + Path.GetFileName(dwg) + " ...");
@@ -1732,34 +1732,33 @@ namespace BatchDwgLayerRename
                         continue;
                     }
 
-                    string raw0 = parts[0];
-                    string src0 = raw0.Trim();
-                    string raw1 = parts[1];
-                    string tgt0 = raw1.Trim();
-                    if (string.IsNullOrWhiteSpace(src0))
+                    string src = parts[0].Trim();
+                    string tgtRaw = parts[1];
+                    string tgt = tgtRaw.Trim();
+                    if (string.IsNullOrWhiteSpace(src))
                     {
                         continue;
                     }
-                    bool isChange = !string.IsNullOrWhiteSpace(tgt0) &&
-                                    !string.Equals(src0, tgt0, StringComparison.OrdinalIgnoreCase);
+                    bool isChange = !string.IsNullOrWhiteSpace(tgt) &&
+                                    !string.Equals(src, tgt, StringComparison.OrdinalIgnoreCase);
                     // 不正なレイヤー名は変換マップへ渡さず除外する
-                    if (isChange && !TryGetLayerNameValidationError(raw1, tgt0, out string nameErr))
+                    if (isChange && !TryValidateLayerName(tgtRaw, tgt, out string nameErr))
                     {
-                        SafeWriteMessage(ed, $"\n[無効] レイヤー名不正のためスキップ: {src0} → {tgt0} ({nameErr})");
+                        SafeWriteMessage(ed, $"\n[無効] レイヤー名不正のためスキップ: {src} → {tgt} ({nameErr})");
                         invalidCount++;
                         isChange = false;
                     }
                     if (isChange)
                     {
-                        current.Map[src0] = tgt0;
+                        current.Map[src] = tgt;
                     }
                     else
                     {
-                        current.KeepLayers.Add(src0);
+                        current.KeepLayers.Add(src);
                     }
                     if (current.Layouts.Count > 0)
                     {
-                        string key = isChange ? tgt0 : src0;
+                        string key = isChange ? tgt : src;
                         var cols = new bool[current.Layouts.Count];
                         for (int i = 0; i < current.Layouts.Count; i++)
                         {
