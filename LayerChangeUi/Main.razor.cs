@@ -568,7 +568,7 @@ public partial class Main : ComponentBase
             // Saves the rule list and, per drawing, its path, rule, target check and keep-zero
             // flag; row selection and the map workbook path are not written.
             WorkFileIo.Save(path, new WorkFileDto(
-                3,
+                WorkFileIo.CurrentFormatVersion,
                 _csvFiles.ToList(),
                 _dwgFiles.Select(e => new WorkDwgDto(e.Path, e.CsvPath, e.ConvertTarget, e.KeepBlockZero)).ToList()));
             // Only after a successful write does the file become the current work and the dirty
@@ -953,14 +953,14 @@ public partial class Main : ComponentBase
     {
         // Drawings without a rule are left out here. checkedOnly=false is used by the export and
         // update runs, so the map covers every drawing.
-        var byA = _dwgFiles.Where(e => e.CsvPath != null && (!checkedOnly || e.ConvertTarget)).ToList();
+        var withRule = _dwgFiles.Where(e => e.CsvPath != null && (!checkedOnly || e.ConvertTarget)).ToList();
         var groups = new List<CsvRunGroup>();
         foreach (var csv in _csvFiles)
         {
             // Groups follow the order of _csvFiles. Example: rules [R1,R2] with a→R2, b→R1, c→R2
             // give R1:[b], R2:[a,c]; a rule with no drawings forms no group.
-            var paths = byA.Where(e => string.Equals(e.CsvPath, csv, StringComparison.OrdinalIgnoreCase))
-                           .Select(e => e.Path).ToList();
+            var paths = withRule.Where(e => string.Equals(e.CsvPath, csv, StringComparison.OrdinalIgnoreCase))
+                                .Select(e => e.Path).ToList();
             if (paths.Count > 0) groups.Add(new CsvRunGroup { CsvPath = csv, DwgPaths = paths });
         }
         return groups;
