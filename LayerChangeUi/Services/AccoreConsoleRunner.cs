@@ -294,6 +294,9 @@ public sealed class AccoreConsoleRunner
 
     private static readonly Regex ResultLine = new(@"#RESULT ok=(\d+) total=(\d+) layerfail=(\d+)");
 
+    /// <summary>レポート行（ルールエラーレポートも）の、パスの前に付く印。</summary>
+    private const string ReportMark = "HTMLログ出力: ";
+
     /// <summary>プラグインの機械可読行・レポート行・エラー行を拾う。</summary>
     private static void Pick(ScriptRun run, string line)
     {
@@ -302,13 +305,11 @@ public sealed class AccoreConsoleRunner
         {
             run.Summary = new RunSummary(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
         }
-        else if (line.Contains("ルールエラーHTMLログ出力: "))
+        else if (line.Contains(ReportMark))
         {
-            run.RuleErrorReportPath = line.Substring(line.IndexOf("HTMLログ出力: ", StringComparison.Ordinal) + 10).Trim();
-        }
-        else if (line.Contains("HTMLログ出力: "))
-        {
-            run.ReportPath = line.Substring(line.IndexOf("HTMLログ出力: ", StringComparison.Ordinal) + 10).Trim();
+            var path = line.Substring(line.IndexOf(ReportMark, StringComparison.Ordinal) + ReportMark.Length).Trim();
+            if (line.Contains("ルールエラー" + ReportMark)) run.RuleErrorReportPath = path;
+            else run.ReportPath = path;
         }
         else if (line.Contains("致命的なエラー:") || line.Contains("入力エラー") || line.Contains("ルールCSVに不正が"))
         {
